@@ -1,0 +1,16 @@
+namespace rfid2net.Droid {
+	public partial class Resource {
+
+		public partial class Style {
+
+			static Style()
+			{
+				Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+
+			private Style()
+			{
+			}
+		}
+	}
+}
