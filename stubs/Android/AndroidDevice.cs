@@ -39,8 +39,6 @@ namespace rfid2net.Droid
             queue.Add(() => callback(state));
         }
 
-        public override void Send(SendOrPostCallback callback, object state) => Invoke(() => callback(state));
-
         public override SynchronizationContext CreateCopy() => this;
 
         public override void OperationStarted() => Interlocked.Increment(ref busy);

@@ -18,9 +18,9 @@ namespace Xamarin.Essentials
 
         public static bool Get(string key, bool defaultValue) => Get<bool>(key, defaultValue);
 
-        public static void Set(string key, string value) => Set<object>(key, value);
+        public static void Set(string key, string value) => Store(key, value);
 
-        public static void Set(string key, bool value) => Set<object>(key, value);
+        public static void Set(string key, bool value) => Store(key, value);
 
         static T Get<T>(string key, T defaultValue)
         {
@@ -30,7 +30,7 @@ namespace Xamarin.Essentials
             }
         }
 
-        static void Set<T>(string key, T value)
+        static void Store(string key, object value)
         {
             lock (fileLock)
             {
