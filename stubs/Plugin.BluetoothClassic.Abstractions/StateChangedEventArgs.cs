@@ -13,11 +13,6 @@ namespace Plugin.BluetoothClassic.Abstractions
 
     public class StateChangedEventArgs : EventArgs
     {
-        public StateChangedEventArgs(ConnectionState connectionState)
-        {
-            ConnectionState = connectionState;
-        }
-
-        public ConnectionState ConnectionState { get; }
+        public ConnectionState ConnectionState { get; set; }
     }
 }
