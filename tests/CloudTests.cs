@@ -26,7 +26,7 @@ public class CloudTests
 
         Assert.StartsWith("alert Success: Server is ready [OK]", TestConnection(phone, port, Secret));
         Assert.True(Preferences.Get("conn_tested", false));
-        Assert.Contains("scanner '' OFFlINE", CloudServer.Packets);
+        Assert.Contains("scanner '' OFFLINE", CloudServer.Packets);
         var scan = phone.Run("tab scan");
         Assert.Contains("label Cloud connected", scan);
         Assert.DoesNotContain("ConfigureNet", scan);

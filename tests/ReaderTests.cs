@@ -45,7 +45,9 @@ public class ReaderTests : IDisposable
         Assert.StartsWith("alert Success!: Scanner connected\nSerial: SN100 [OK]", picked);
         Assert.Contains("label Reader A\nlabel Connected", picked);
         Assert.Contains("scanner 'SN100' ONLINE", CloudServer.Packets);
-        Assert.Contains("label Connected\nlabel Reader A\n", phone.Run("tab scan"));
+        var scan = phone.Run("tab scan");
+        Assert.Contains("label Connected\nlabel Reader A\n", scan);
+        Assert.Contains("label READY TO SCAN", scan);
     }
 
     [Fact]

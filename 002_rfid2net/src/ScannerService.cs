@@ -101,7 +101,7 @@ namespace rfid2net
 
         /// <summary>
         /// Sets stopping first so the ping and auto-connect loops leave on their next pass, then
-        /// disconnects. The loops still read mainApp after it is cleared here.
+        /// disconnects. The ping loop checks stopping again before it reads mainApp.
         /// </summary>
         public void stopService()
         {
@@ -148,6 +148,7 @@ namespace rfid2net
                 }
 
                 // Runs on a pool thread, not the main thread.
+                if (stopping) break;
                 mainApp.scan_page._viewmodel.ServerReady = server_state;
                 await Task.Delay(5000);
             }
@@ -173,7 +174,7 @@ namespace rfid2net
                     {
                         Serial = (currentReader != null ? currentReaderSerial : ""),
                         Secret = Xamarin.Essentials.Preferences.Get("secret", ""),
-                        Status = (currentReader != null ? "ONLINE" : "OFFlINE")
+                        Status = (currentReader != null ? "ONLINE" : "OFFLINE")
                     }
                 ), System.Text.Encoding.UTF8, "application/json");
 
@@ -373,7 +374,7 @@ namespace rfid2net
         {
             string status = null;
             // Copied before the Disconnected and Disconnecting cases reset it, so the OFFLINE
-            // packet still names the reader that went away.
+            // packet still names the reader that went away; once reset, no second packet goes.
             string curSerial = currentReaderSerial; // save before reset
             switch (((ConnectionStateChangedEventArgs) e).ConnectionState)
             {
@@ -386,7 +387,7 @@ namespace rfid2net
                     currentReaderSerial = null;
                     status = "OFFLINE";
                     break;
-                // Both disconnect states send OFFLINE, so one disconnect can post two packets.
+                // Both disconnect states send OFFLINE; the first one that comes sends the packet.
                 case ReaderConnectionState.Disconnecting:
                     currentReader = null;
                     currentReaderSerial = null;
@@ -394,7 +395,7 @@ namespace rfid2net
                     break;
             }
 
-            if (status != null)
+            if (status != null && curSerial != null)
             {
                 var data = new scanner_online_packet
                 {
@@ -469,6 +470,7 @@ namespace rfid2net
                         if (ui) {
                             await MainThread.InvokeOnMainThreadAsync(async () =>
                             {
+                                await mainApp.MainPage.DisplayAlert("error", e.Message, "OK");
                             });
                         }
                         else
@@ -695,8 +697,7 @@ namespace rfid2net
             public string Serial { get; set; }
             public string Secret { get; set; }
             /// <summary>
-            /// Holds "ONLINE" or "OFFLINE" as sent by this service; SendPing writes its offline
-            /// value with a lower-case l.
+            /// Holds "ONLINE" or "OFFLINE" as sent by this service.
             /// </summary>
             public string Status { get; set; }
         }

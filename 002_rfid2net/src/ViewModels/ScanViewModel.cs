@@ -69,10 +69,9 @@ namespace rfid2net.ViewModels
         }
         public bool ServerNotReady { get { return !server_ready; } }
         /// <summary>
-        /// Does not raise "Ready", so a binding on Ready only refreshes after a later ServerReady
-        /// change or an explicit Ready assignment.
+        /// Also raises "Ready", which depends on this field.
         /// </summary>
-        public bool ScannerReady { get { return scanner_ready; } set { scanner_ready = value; OnPropertyChanged("ScannerReady");  } }
+        public bool ScannerReady { get { return scanner_ready; } set { scanner_ready = value; OnPropertyChanged("ScannerReady"); OnPropertyChanged("Ready"); } }
         public string ServerStatus { get { if (!server_ready) return "Not connected"; return "Connected to cloud"; } }
         /// <summary>
         /// True when hostname or secret is unset, or a server error is present; an empty preference
@@ -87,9 +86,9 @@ namespace rfid2net.ViewModels
         public string ScannerName { get { return scanner_name; } set { scanner_name = value; OnPropertyChanged("ScannerName"); OnPropertyChanged("ScannerNameVisible"); } }
         public bool ScannerNameVisible { get { return scanner_name != ""; } }
         /// <summary>
-        /// Also raises ServerErrorVisible, which depends on this field.
+        /// Also raises ServerErrorVisible and ServerConfigured, which depend on this field.
         /// </summary>
-        public string ServerError { get { return server_error; } set { server_error = value; OnPropertyChanged("ServerError"); OnPropertyChanged("ServerErrorVisible"); } }
+        public string ServerError { get { return server_error; } set { server_error = value; OnPropertyChanged("ServerError"); OnPropertyChanged("ServerErrorVisible"); OnPropertyChanged("ServerConfigured"); } }
         public bool ServerErrorVisible { get { return server_error != ""; } }
         public List<String> ScannedTags { get { return scanned_tags; } set { scanned_tags = value; OnPropertyChanged("ScannedTags"); } }
         public bool IsLoading { get { return scanner_loading; } set { scanner_loading = value; OnPropertyChanged("IsLoading"); } }

@@ -15,13 +15,15 @@ namespace rfid2net.Views
 
         /// <summary>
         /// Overwrites whatever the XAML preset, so an empty stored value clears the field. Setting
-        /// Text here raises TextChanged, which rewrites the same preference and resets conn_tested
-        /// to false.
+        /// Text here raises TextChanged, which rewrites the same preference and resets conn_tested,
+        /// so the stored test result is put back afterwards.
         /// </summary>
         protected override void OnAppearing()
         {
+            var tested = Preferences.Get("conn_tested", false);
             Hostname.Text = Preferences.Get("hostname", "");
             Secret.Text = Preferences.Get("secret", "");
+            Preferences.Set("conn_tested", tested);
         }
 
         public async void ConnectClicked(object sender, EventArgs e)
