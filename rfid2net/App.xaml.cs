@@ -37,8 +37,7 @@ namespace rfid2net
 
             // The platform service is started here, but scanner_service stays null until something
             // assigns the ScannerService property.
-            IScannerService result = DependencyService.Get<IScannerService>();
-            result.StartService();
+            DependencyService.Get<IScannerService>().StartService();
         }
 
         public ScannerService ScannerService
